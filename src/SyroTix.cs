@@ -390,7 +390,7 @@ namespace Ixtelin.UpdateClient
                     {
                         try
                         {
-                            UpdaterWorkItem workItem = workList.FindItem(item.moduleName);
+                            UpdaterWorkItem workItem = workList.FindItem(item.moduleName) ?? workList.FindItem(LegacyModuleName(item.moduleName));
                             if (null != workItem)
                             {
                                 if (workItem.UpdateAction != item.action)
@@ -544,6 +544,19 @@ namespace Ixtelin.UpdateClient
             {
                 this._logger.Debug( "{0}: Update Manager failed to launch. {1}", MethodInfo.GetCurrentMethod().Name, e );
             }
+        }
+
+        /// <summary>
+        /// The legacy module name that CheckForUpdates reports under its new name, else the name itself.
+        /// </summary>
+        private static string LegacyModuleName( string moduleName )
+        {
+            if ( moduleName.Equals( "Core", StringComparison.CurrentCultureIgnoreCase ) )
+            {
+                return "Heidi";
+            }
+
+            return moduleName.Equals( "Synapse", StringComparison.CurrentCultureIgnoreCase ) ? "Emily" : moduleName;
         }
 
         private static string QuoteArgument( string value )
