@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using Ixtelin.Storage;
 using Xunit;
@@ -76,7 +78,7 @@ namespace Ixtelin.UpdateClient.Tests
 		[Fact]
 		public void CheckForUpdates_UnreachableServerReportsNoUpdate()
 		{
-			System.Environment.SetEnvironmentVariable("IXTELIN_COP_URL", FreeUrl());
+			Environment.SetEnvironmentVariable("IXTELIN_COP_URL", FreeUrl());
 			this.Client.RegisterForProductUpdates("Synapse");
 			this.Client.RegisterForDeviceUpdatesByPid(0x0043);
 
@@ -93,7 +95,7 @@ namespace Ixtelin.UpdateClient.Tests
 			this.Client.AddInstalledModuleVersion("Macros", "1.0.0.0");
 			this.Client.RegisterForProductUpdates("Synapse");
 			var updateList = this.Check(true);
-			this.Client.PathToUpdateManager = System.IO.Path.Combine(this.TempFolder, "missing");
+			this.Client.PathToUpdateManager = Path.Combine(this.TempFolder, "missing");
 			Assert.False(this.Client.PerformUpdates(updateList));
 		}
 

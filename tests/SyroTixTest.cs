@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using Ixtelin.Emily.Common;
 using Ixtelin.Storage;
 using Ixtelin.Stubs;
-using Ixtelin.UpdateClient;
 using Xunit;
 
 // The tests share the singleton, the settings and the storage folder.
