@@ -372,7 +372,7 @@ namespace Ixtelin.UpdateClient
         {
             bool result = false;
 
-            if (0 == Ixtelin.Storage.UpdaterWorkList.Current.UpdatesRequired)
+            if (0 == (Ixtelin.Storage.UpdaterWorkList.Current?.UpdatesRequired ?? 0))
             {
                 this._logger.Debug( "{0}: No Updates to perform", MethodInfo.GetCurrentMethod().Name );
             }
@@ -798,8 +798,8 @@ namespace Ixtelin.UpdateClient
                 request.Credentials = new NetworkCredential(ftpUserName, ftpPassword);
                 request.EnableSsl = true;
                 request.Method = WebRequestMethods.Ftp.DownloadFile;
-                FtpWebResponse response = (FtpWebResponse)request.GetResponse();
-                StreamReader reader = new StreamReader(response.GetResponseStream());
+                using FtpWebResponse response = (FtpWebResponse)request.GetResponse();
+                using StreamReader reader = new StreamReader(response.GetResponseStream());
                 string docContent = reader.ReadToEnd();
                 doc = XDocument.Parse(docContent);
                 response.Close();
@@ -1038,8 +1038,8 @@ namespace Ixtelin.UpdateClient
             {
                 try
                 {
-                    AutoResetEvent completedEvent = new AutoResetEvent(false);
-                    IxtelinDownloadDetails downloadDetails = new IxtelinDownloadDetails(new AutoResetEvent(false));
+                    using AutoResetEvent completedEvent = new AutoResetEvent(false);
+                    IxtelinDownloadDetails downloadDetails = new IxtelinDownloadDetails(completedEvent);
 
                     ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
                     this._logger.Debug("{0}: Download from {1}", MethodInfo.GetCurrentMethod().Name, ixtelinUpdate.DownloadURL);
@@ -1398,7 +1398,7 @@ namespace Ixtelin.UpdateClient
             {
                 var manifest = emilyDownload( manifestLocation );
                 var xDoc = XDocument.Parse( manifest );
-                this._logger.Debug( "Update Manifest for {0}, XML=\r\n\r\n{0}\r\n\r\n", manifestLocation, xDoc.ToString() );
+                this._logger.Debug( "Update Manifest for {0}, XML=\r\n\r\n{1}\r\n\r\n", manifestLocation, xDoc.ToString() );
                 Storage.IxtelinUpdate.AddModules( updateList, xDoc );
             }
 
