@@ -36,7 +36,7 @@ namespace Ixtelin.UpdateClient
         private string ftpHost = "ftp://ftp.updates.example/";
         private string ftpUserName = "<FTP_USER>";
         private string ftpPassword = "<FTP_PASSWORD>";
-        private string downloadHeaders = @"Mozilla/4.0 (Compatible; Windows NT 5.1; MSIE 6.0) (compatible; MSIE 6.0; Windows NT 5.1; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
+        private string downloadUserAgent = @"Mozilla/4.0 (Compatible; Windows NT 5.1; MSIE 6.0) (compatible; MSIE 6.0; Windows NT 5.1; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
 
         internal SyroTix()
         {
@@ -291,12 +291,12 @@ namespace Ixtelin.UpdateClient
             #endregion
 
             #region Collect the updates by device pid
-            foreach (var rzPid in this.pidUpdates)
+            foreach (var device in this.pidUpdates)
             {
-                uint pid = rzPid.pid;
+                uint pid = device.pid;
                 bool notSupported = false;
                 this._logger.Debug( "{0}: checking device updates for: [{1}]", MethodInfo.GetCurrentMethod().Name, pid );
-                this.CheckForDeviceUpdatesByPid(rzPid, out notSupported);
+                this.CheckForDeviceUpdatesByPid(device, out notSupported);
             }
             #endregion
 
@@ -825,7 +825,7 @@ namespace Ixtelin.UpdateClient
             HTTPDownloadAsync(ixtelinUpdate, localPath, out downloadedFile, null);
         }
 
-        private void FTPDownload_1(Ixtelin.Storage.IxtelinUpdate ixtelinUpdate, string localPath, out string downloadedFile)
+        private void FTPBufferedDownload(Ixtelin.Storage.IxtelinUpdate ixtelinUpdate, string localPath, out string downloadedFile)
         {
             var fileName = ixtelinUpdate.FileName;
 
@@ -1043,7 +1043,7 @@ namespace Ixtelin.UpdateClient
 
                     ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
                     this._logger.Debug("{0}: Download from {1}", MethodInfo.GetCurrentMethod().Name, ixtelinUpdate.DownloadURL);
-                    client.Headers["User-Agent"] = downloadHeaders;
+                    client.Headers["User-Agent"] = downloadUserAgent;
                     var policy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
                     client.CachePolicy = policy;
 
@@ -1139,7 +1139,7 @@ namespace Ixtelin.UpdateClient
                 {
                     ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
                     this._logger.Debug("Download from {0}", ixtelinUpdate.DownloadURL);
-                    client.Headers["User-Agent"] = downloadHeaders;
+                    client.Headers["User-Agent"] = downloadUserAgent;
                     var policy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
                     client.CachePolicy = policy;
                     var startTime = System.DateTime.Now;
@@ -1212,11 +1212,11 @@ namespace Ixtelin.UpdateClient
             return checkStatus;
         }
 
-        private bool CheckForDeviceUpdatesByPid(SyroTixDevice pid, out bool notSupported)
+        private bool CheckForDeviceUpdatesByPid(SyroTixDevice device, out bool notSupported)
         {
             List<Storage.IxtelinUpdate> updateList = null;
 
-            return this.CheckForDeviceUpdatesByPid(pid, out notSupported, out updateList);
+            return this.CheckForDeviceUpdatesByPid(device, out notSupported, out updateList);
         }
 
         private bool CheckForDeviceUpdatesByPid(SyroTixDevice pDevice, out bool notSupported, out List<Storage.IxtelinUpdate> updateList)
@@ -1300,14 +1300,14 @@ namespace Ixtelin.UpdateClient
                 Storage.UpdaterWorkList.UpdateServerInfo( DateTime.Now, syncRequest.StatusResponse.RequestStatus.ServerIP );
 
                 var deviceList = results.Descendants("DeviceList");
-                foreach ( var device1 in deviceList.Descendants( "Device" ) )
+                foreach ( var deviceElement in deviceList.Descendants( "Device" ) )
                 {
-                    var curPidElement = device1.Element( "PID" );
+                    var curPidElement = deviceElement.Element( "PID" );
                     if ( null != curPidElement )
                     {
                         if ( curPidElement.Value == device.PID.ToString() )
                         {
-                            var moduleList = device1.Descendants( "ModuleList" ).Descendants( "Module" );
+                            var moduleList = deviceElement.Descendants( "ModuleList" ).Descendants( "Module" );
                             foreach ( var module in moduleList )
                             {
                                 var manifestLocation = module.Element( "DownloadURL" ).Value;
@@ -1441,7 +1441,7 @@ namespace Ixtelin.UpdateClient
                 try
                 {
                     this._logger.Debug("Download from {0}", downloadURL);
-                    client.Headers["User-Agent"] = downloadHeaders;
+                    client.Headers["User-Agent"] = downloadUserAgent;
                     retVal = client.DownloadString(downloadURL);
                 }
                 catch (Exception e)
