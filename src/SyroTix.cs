@@ -393,11 +393,6 @@ namespace Ixtelin.UpdateClient
                             UpdaterWorkItem workItem = workList.FindItem(item.moduleName) ?? workList.FindItem(LegacyModuleName(item.moduleName));
                             if (null != workItem)
                             {
-                                if (workItem.UpdateAction != item.action)
-                                {
-                                    workItem.UpdateAction = item.action;
-                                }
-
                                 workItem.UpdateAction = item.action;
 
                                 this._logger.Debug( "{0}: update action of [{1}] set to [{2}]", MethodInfo.GetCurrentMethod().Name, workItem.UpdateItem.DisplayName, workItem.UpdateAction );
@@ -1052,7 +1047,7 @@ namespace Ixtelin.UpdateClient
                     {
                         progressCallback = new DownloadProgressChangedEventHandler(DownloadProgressCallback);
                     }
-                    client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(progressCallback);
+                    client.DownloadProgressChanged += progressCallback;
                     client.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadCompletionCallback);
                     downloadDetails.DownloadPath = CombineWithinFolder(destinationPath, fileName);
                     try
@@ -1165,7 +1160,7 @@ namespace Ixtelin.UpdateClient
                     var dSize = dFile.Length / 1000;
                     var rate = dSize / (int)(1d + downloadTime.TotalSeconds);
 
-                    this._logger.Debug("DNLOAD OK, size={0}, time={1} seconds, rate={2} KB/sec.", dFile.Length, downloadTime.TotalSeconds, (int)rate);
+                    this._logger.Debug("DNLOAD OK, size={0}, time={1} seconds, rate={2} KB/sec.", dFile.Length, downloadTime.TotalSeconds, rate);
                 }
                 catch (Exception e)
                 {
