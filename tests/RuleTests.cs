@@ -7,7 +7,7 @@ using Xunit;
 namespace Ixtelin.UpdateClient.Tests
 {
 	/// <summary>
-	/// The rules and error paths that the jobs rest on.
+	/// The rules and error paths that the features rest on.
 	/// </summary>
 	public class RuleTests : SyroTixTest
 	{

@@ -9,9 +9,9 @@ using Xunit;
 namespace Ixtelin.UpdateClient.Tests
 {
 	/// <summary>
-	/// One test a job, through SyroTix.Instance as a host program calls it.
+	/// One test for each feature, through SyroTix.Instance as a host program calls it.
 	/// </summary>
-	public class JobTests : SyroTixTest
+	public class FeatureTests : SyroTixTest
 	{
 		[Fact]
 		public void CheckForProductUpdates_ListsUpdateAndInstallUnderTheNewNames()
